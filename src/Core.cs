@@ -16,13 +16,13 @@ namespace MSNIRCBridge
 
         // Irc
         public static string IRC_NICK = "Relay|MSNBOT";
-        public static string IRC_SERVER = "irc.chat.example";
+        public static string IRC_SERVER = Environment.GetEnvironmentVariable("IRC_SERVER") ?? "irc.chat.example";
         public static int IRC_PORT = 6667;
         public static string IRC_ROOM = "#isxwow";
 
         // Settings
         public static string MSN_USERNAME = "bridgebot@mail.example";
-        public static string MSN_PASSWORD = "<MSN_PASSWORD>";
+        public static string MSN_PASSWORD = Environment.GetEnvironmentVariable("MSN_PASSWORD") ?? "<MSN_PASSWORD>";
 
         
         // Global Clients
