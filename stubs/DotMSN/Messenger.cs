@@ -59,7 +59,6 @@ public class Conversation
             return;
         }
         ConnectionEstablished?.Invoke(this, EventArgs.Empty);
-        ContactJoin?.Invoke(this, new ContactEventArgs());
     }
 }
 
