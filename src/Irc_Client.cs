@@ -49,6 +49,7 @@ namespace MSNIRCBridge
                 // this should not happen by just connecting, but maybe later on
                 Console.Write("[IRC] Failed to connect:\n" + e.Message);
                 Console.ReadKey();
+                Environment.Exit(1);
             }
         }
 

@@ -56,6 +56,7 @@ namespace MSNIRCBridge
         // Our connect thread
         static void Worker()
         {
+        Retry:
             try
             {
                 Console.WriteLine("[MSN] Connecting to Msn...");
@@ -73,7 +74,8 @@ namespace MSNIRCBridge
             {
                 Console.WriteLine("[MSN] Connecting failed: " + e.ToString());
                 Console.WriteLine("[MSN] Retrying...");
-                Worker();
+                Thread.Sleep(5000);
+                goto Retry;
             }
             Thread.Sleep(0);
         }
