@@ -9,7 +9,7 @@ namespace MSNIRCBridge
 
         static IrcClient irc = new IrcClient();
 
-        public IrcClient DOTMSN
+        public IrcClient Client
         {
             get { return irc; }
         }

@@ -121,7 +121,7 @@ namespace MSNIRCBridge
             Console.WriteLine(Message1.Sender.Mail + " says: " + Message1.Message.Text);
 
             if (Message1.Message.Text.StartsWith("!reg")) { if (reguser == "") { reguser = Message1.Sender.Mail; sender.SendMessage("!!!!!!!IRC WILL NOW PWN j00!!!!!!!"); return; } }
-            if (Message1.Sender.Mail == reguser) { Core.IRC.DOTMSN.SendMessage(SendType.Message, Core.IRC_ROOM, Message1.Message.Text); }
+            if (Message1.Sender.Mail == reguser) { Core.IRC.Client.SendMessage(SendType.Message, Core.IRC_ROOM, Message1.Message.Text); }
 
 
         }
