@@ -23,7 +23,7 @@ namespace MSNIRCBridge
         /// </summary>
         internal void Start()
         {
-            _thread = new Thread(new ThreadStart(Srt));
+            _thread = new Thread(new ThreadStart(Run));
             _thread.Name = "Irc_Client";
             _thread.IsBackground = true;
             _thread.Start();
@@ -33,7 +33,7 @@ namespace MSNIRCBridge
         /// <summary>
         ///  Hooks up the IRC events and connects to the server.
         /// </summary>
-        public static void Srt()
+        public static void Run()
         {
             irc.OnConnected += new EventHandler(OnConnected);
             irc.OnChannelMessage += new IrcEventHandler(OnChannelMessage);
