@@ -103,7 +103,7 @@ namespace MSNIRCBridge
         private static void ContactJoined(DotMSN.Conversation sender, DotMSN.ContactEventArgs e)
         {
         }
-        private static void OnSynchronizationCompleted(DotMSN.Messenger sender, EventArgs Message)
+        private static void OnSynchronizationCompleted(DotMSN.Messenger sender, EventArgs e)
         {
             messenger.SetStatus(MSNStatus.Online);
             Console.WriteLine("[MSN] Status set to online!\r\n");
@@ -115,13 +115,13 @@ namespace MSNIRCBridge
         }
 
         // message handlers
-        private static void MessageReceived(DotMSN.Conversation sender, DotMSN.MessageEventArgs Message1)
+        private static void MessageReceived(DotMSN.Conversation sender, DotMSN.MessageEventArgs e)
         {
 
-            Console.WriteLine(Message1.Sender.Mail + " says: " + Message1.Message.Text);
+            Console.WriteLine(e.Sender.Mail + " says: " + e.Message.Text);
 
-            if (Message1.Message.Text.StartsWith("!reg")) { if (reguser == "") { reguser = Message1.Sender.Mail; sender.SendMessage("!!!!!!!IRC WILL NOW PWN j00!!!!!!!"); return; } }
-            if (Message1.Sender.Mail == reguser) { Core.IRC.Client.SendMessage(SendType.Message, Core.IRC_ROOM, Message1.Message.Text); }
+            if (e.Message.Text.StartsWith("!reg")) { if (reguser == "") { reguser = e.Sender.Mail; sender.SendMessage("!!!!!!!IRC WILL NOW PWN j00!!!!!!!"); return; } }
+            if (e.Sender.Mail == reguser) { Core.IRC.Client.SendMessage(SendType.Message, Core.IRC_ROOM, e.Message.Text); }
 
 
         }
